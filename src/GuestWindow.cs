@@ -1020,7 +1020,7 @@ internal static class GuestWindow
     {
         return IntPtr.Size == 8
             ? SetWindowLongPtr64(windowHandle, index, newValue)
-            : new IntPtr(SetWindowLong32(windowHandle, index, newValue.ToInt32()));
+            : new IntPtr(SetWindowLong32(windowHandle, index, (int)newValue));
     }
 
     [DllImport("user32.dll", EntryPoint = "GetWindowLong")]
