@@ -17,6 +17,7 @@
 #include <stdlib.h>
 #include <string.h>
 #include <sys/ioctl.h>
+#include <sys/stat.h>
 #include <sys/syscall.h>
 #include <unistd.h>
 
@@ -363,11 +364,20 @@ struct snapshot {
     struct { uint32_t pid, parent; char name[260]; } *entries;
 };
 
+/* The font is the console's, not the handle's, so it is kept per pty; a pty number is used
+   again by later consoles, so the time its node was made tells them apart. */
+static struct font { dev_t pty; struct timespec made; char face[32]; int height; } fonts[64];
+
+static int same_pty(const struct font *font, const struct stat *node)
+{
+    return font->pty == node->st_rdev && font->made.tv_sec == node->st_ctim.tv_sec
+        && font->made.tv_nsec == node->st_ctim.tv_nsec;
+}
+
 struct console {
     enum kind kind;
     int fd;
-    char face[32];
-    int height;
+    struct font *font;
 };
 
 static char attached[64];
@@ -485,6 +495,14 @@ void *CreateFile(const uint16_t *fileName, uint32_t access, uint32_t share, void
     }
     console->kind = CONSOLE;
     console->fd = fd;
+    struct stat node;
+    fstat(fd, &node);
+    size_t i = 0;
+    while (i < 63 && fonts[i].pty && !same_pty(&fonts[i], &node))
+        i++;
+    if (!same_pty(&fonts[i], &node))
+        fonts[i] = (struct font){node.st_rdev, node.st_ctim};
+    console->font = &fonts[i];
     return console;
 }
 
@@ -527,8 +545,8 @@ int GetCurrentConsoleFontEx(struct console *console, int maximumWindow, CONSOLE_
     if (!cell_size(console, &size, &width, &height))
         return 0;
     font->nFont = 0;
-    font->dwFontSize = (COORD){width, console->height ? console->height : height};
-    copy_utf16(font->FaceName, 32, console->face);
+    font->dwFontSize = (COORD){width, console->font->height ? console->font->height : height};
+    copy_utf16(font->FaceName, 32, console->font->face);
     return 1;
 }
 
@@ -566,12 +584,13 @@ int SetCurrentConsoleFontEx(struct console *console, int maximumWindow, const CO
 {
     if (!console || console == INVALID_HANDLE || font->dwFontSize.Y < 1)
         return 0;
+    struct font *kept = console->font;
     int i = 0;
     for (; i < 31 && font->FaceName[i]; i++)
-        console->face[i] = (char)font->FaceName[i];
-    console->face[i] = 0;
-    console->height = font->dwFontSize.Y;
-    if (dprintf(console->fd, "\033]50;%s:pixelsize=%d\007", console->face, console->height) <= 0)
+        kept->face[i] = (char)font->FaceName[i];
+    kept->face[i] = 0;
+    kept->height = font->dwFontSize.Y;
+    if (dprintf(console->fd, "\033]50;%s:pixelsize=%d\007", kept->face, kept->height) <= 0)
         return 0;
     usleep(200000);
     return 1;
