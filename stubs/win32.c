@@ -101,13 +101,15 @@ static Window parent_of(Window w, Window *root)
     return parent;
 }
 
-static void copy_utf16(uint16_t *to, int max, const char *from)
+/* Returns the number of characters copied, without the terminator. */
+static int copy_utf16(uint16_t *to, int max, const char *from)
 {
     int i = 0;
     for (; from && from[i] && i < max - 1; i++)
         to[i] = (unsigned char)from[i];
     if (max > 0)
         to[i] = 0;
+    return i;
 }
 
 typedef int (*EnumWindowsProc)(void *window, void *lParam);
@@ -150,12 +152,9 @@ int GetClassName(void *window, uint16_t *className, int maxCount)
     copy_utf16(className, maxCount, "");
     if (!x() || !window || !XGetClassHint(dpy, win(window), &hint))
         return 0;
-    copy_utf16(className, maxCount, hint.res_class);
+    int length = copy_utf16(className, maxCount, hint.res_class);
     XFree(hint.res_name);
     XFree(hint.res_class);
-    int length = 0;
-    while (length < maxCount && className[length])
-        length++;
     return length;
 }
 
@@ -165,11 +164,8 @@ int GetWindowText(void *window, uint16_t *title, int maxCount)
     copy_utf16(title, maxCount, "");
     if (!x() || !window || !XGetWMName(dpy, win(window), &name) || !name.value)
         return 0;
-    copy_utf16(title, maxCount, (const char *)name.value);
+    int length = copy_utf16(title, maxCount, (const char *)name.value);
     XFree(name.value);
-    int length = 0;
-    while (length < maxCount && title[length])
-        length++;
     return length;
 }
 
