@@ -305,6 +305,8 @@ internal static class GuestWindow
         if (!IsAlive(consoleWindow))
             return;
         pointSize = AppSettings.NormalizeFontPoints(pointSize);
+        // New cells make the last fit stale, so the next fit runs even for the same box.
+        _fittedWindow = IntPtr.Zero;
         var seeds = new HashSet<int>();
         GetWindowThreadProcessId(consoleWindow, out var seedProcessId);
         if (seedProcessId != 0)
@@ -531,9 +533,11 @@ internal static class GuestWindow
     private const int StdOutputHandle = -11;
 
     /// <summary>
-    /// Last window and pixel size fitted successfully, used to skip repeated fits.
+    /// Last window and pixel box fitted successfully, used to skip repeated fits.
     /// </summary>
     private static IntPtr _fittedWindow;
+    private static int _fittedLeft;
+    private static int _fittedTop;
     private static int _fittedWidth;
     private static int _fittedHeight;
 
@@ -600,10 +604,11 @@ internal static class GuestWindow
 
     private static void FitConsoleToPixels(IntPtr consoleWindow, int left, int top, int pixelWidth, int pixelHeight)
     {
-        // The fit is cached per window and pixel size, so repeated layout passes with the same
-        // panel size skip the attach/detach round trip. The cache is only set after a successful
-        // fit, so a failed attempt is retried on the next call.
-        if (consoleWindow == _fittedWindow && pixelWidth == _fittedWidth && pixelHeight == _fittedHeight)
+        // The fit is cached per window and pixel box, so repeated layout passes with the same
+        // panel box skip the attach/detach round trip. The cache is only set after a successful
+        // fit, so a failed attempt is retried on the next call, and a font change clears it.
+        if (consoleWindow == _fittedWindow && left == _fittedLeft && top == _fittedTop
+            && pixelWidth == _fittedWidth && pixelHeight == _fittedHeight)
             return;
         var seeds = new HashSet<int>();
         GetWindowThreadProcessId(consoleWindow, out var seedProcessId);
@@ -617,6 +622,8 @@ internal static class GuestWindow
             if (TryFitConsoleOnProcess((uint)processId, consoleWindow, left, top, pixelWidth, pixelHeight))
             {
                 _fittedWindow = consoleWindow;
+                _fittedLeft = left;
+                _fittedTop = top;
                 _fittedWidth = pixelWidth;
                 _fittedHeight = pixelHeight;
                 return;
