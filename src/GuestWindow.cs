@@ -289,8 +289,8 @@ internal static class GuestWindow
                 return;
             key.SetValue("FaceName", faceName, Microsoft.Win32.RegistryValueKind.String);
             // The same value is written as both FontFamily and FontPitchAndFamily.
-            key.SetValue("FontFamily", (int)FontFamilyTrueTypeModern, Microsoft.Win32.RegistryValueKind.DWord);
-            key.SetValue("FontPitchAndFamily", (int)FontFamilyTrueTypeModern, Microsoft.Win32.RegistryValueKind.DWord);
+            key.SetValue("FontFamily", FontFamilyTrueTypeModern, Microsoft.Win32.RegistryValueKind.DWord);
+            key.SetValue("FontPitchAndFamily", FontFamilyTrueTypeModern, Microsoft.Win32.RegistryValueKind.DWord);
             key.SetValue("FontWeight", 400, Microsoft.Win32.RegistryValueKind.DWord);
             key.SetValue("FontSize", fontSizeValue, Microsoft.Win32.RegistryValueKind.DWord);
         }
