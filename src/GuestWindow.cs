@@ -166,12 +166,12 @@ internal static class GuestWindow
     {
         // Process ids are gathered before WM_CLOSE is posted, because once the console closes its
         // owning process may exit and its children can no longer be found through it.
-        var throughTree = new HashSet<int>();
+        var processIdsToKill = new HashSet<int>();
         if (hostProcess is not null)
         {
             try
             {
-                throughTree.UnionWith(GetProcessTree(hostProcess.Id));
+                processIdsToKill.UnionWith(GetProcessTree(hostProcess.Id));
             }
             catch (Exception)
             {
@@ -183,11 +183,11 @@ internal static class GuestWindow
             GetWindowThreadProcessId(guestHandle, out var owningProcessId);
             // The console window may be owned by a different process than the host (for example
             // conhost), so that process's tree is added as well.
-            throughTree.UnionWith(GetProcessTree((int)owningProcessId));
+            processIdsToKill.UnionWith(GetProcessTree((int)owningProcessId));
             PostMessage(guestHandle, WmClose, IntPtr.Zero, IntPtr.Zero);
         }
 
-        foreach (var processId in throughTree)
+        foreach (var processId in processIdsToKill)
             TryKill(processId);
     }
 
